@@ -180,7 +180,11 @@ namespace ElreVikUpdater {
                 }
                 try {
                     Process running = Process.GetProcessById(pid);
-                    if (!running.WaitForExit(30000)) throw new TimeoutException("Brightline Nest did not close for the update.");
+                    DateTime closeDeadline = DateTime.UtcNow.AddSeconds(30);
+                    while (DateTime.UtcNow < closeDeadline && !running.HasExited) {
+                        Thread.Sleep(250);
+                    }
+                    if (!running.HasExited) throw new TimeoutException("Brightline Nest did not close for the update.");
                 } catch (ArgumentException) { }
 
                 string stamp = Guid.NewGuid().ToString("N");
