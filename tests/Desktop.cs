@@ -131,13 +131,17 @@ namespace ElreVik.Tests {
 
         public static string Window(string title, int seconds = 10) {
             string found = "";
-            Install.WaitFor(() => (found = Run("xdotool", "search --onlyvisible --name \"" + title + "\"")) != "", seconds, "window " + title);
+            Install.WaitFor(() => (found = Search(title)) != "", seconds, "window " + title);
             Thread.Sleep(300);
             return found.Split('\n')[0];
         }
 
         public static bool HasWindow(string title) {
-            return Run("xdotool", "search --onlyvisible --name \"" + title + "\"") != "";
+            return Search(title) != "";
+        }
+
+        static string Search(string title) {
+            return Run("xdotool", "search --onlyvisible --name \"" + title + "\"");
         }
 
         // Types a full path into the save or open dialog and presses Enter.

@@ -20,7 +20,7 @@ namespace ElreVik.Tests {
             using (Started launcher = Started.Launcher(folder, "--update-confirm " + confirmation)) {
                 Screen.Window("^DalteVio Nest$");
                 Assert.EndsWith(" succeeded", launcher.Expect("navigate http://127.0.0.1:", 30));
-                int engine = Install.ProcessesNaming(Path.Combine(folder, "app", "engine", "ElreVikEngine.exe")).Single();
+                int engine = Install.ProcessesNaming(Path.Combine(folder, "app", "engine")).Single();
                 string environment = File.ReadAllText("/proc/" + engine + "/environ");
                 string token = Regex.Match(environment, "\0CONTOURNEST_TEST_TOKEN=([0-9a-f]{32})\0").Groups[1].Value;
                 string readyFile = Path.Combine(Path.GetTempPath(), "ElreVik-" + token + ".json");
@@ -41,7 +41,7 @@ namespace ElreVik.Tests {
 
                 launcher.Post("{\"type\":\"close-app\"}");
                 Assert.True(launcher.Exits(10));
-                Assert.Throws<ArgumentException>(() => Process.GetProcessById(engine));
+                Assert.Empty(Install.ProcessesNaming(Path.Combine(folder, "app", "engine")));
                 Assert.False(File.Exists(readyFile));
             }
         }

@@ -87,7 +87,7 @@ namespace ElreVik.Tests {
                     Assert.Contains("{\"success\":false,", ReadResult(result));
                     Assert.EndsWith("\"detail\":\"" + refusal.Reason + "\"}", ReadResult(result));
                     Assert.False(File.Exists(Path.Combine(folder, "app", "release-note.txt")));
-                    Assert.False(File.Exists(Path.Combine(packages, "outside.txt")));
+                    Assert.False(File.Exists(Path.Combine(folder, "outside.txt")));
                     Assert.Equal(File.ReadAllBytes(Path.Combine(Install.Built, "CynoNor Nest.exe")), File.ReadAllBytes(Path.Combine(folder, "CynoNor Nest.exe")));
                     updater.Expect("navigate http://127.0.0.1:", 30);
                     Install.EndProcessesNaming(folder);
