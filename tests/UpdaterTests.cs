@@ -72,12 +72,22 @@ namespace ElreVik.Tests {
                         zip.GetEntry("CynoNor Nest.exe").Delete();
                         zip.CreateEntryFromFile(engine, "CynoNor Nest.exe");
                     }), Arguments = " --version 1.0.1" },
+                // A new engine, then a running program that cannot be replaced (Mono's message): the engine is restored all the same.
+                new { Reason = "Win32 IO returned ERROR_NOT_SUPPORTED. Path: .*/running",
+                    Package = Bundle(packages, "CynoNor Nest", "1.0.1", zip => {
+                        zip.GetEntry("app/engine/ElreVikEngine.exe").Delete();
+                        zip.CreateEntry("app/engine/ElreVikEngine.exe");
+                        zip.CreateEntryFromFile("/bin/sleep", "running");
+                    }), Arguments = " --version 1.0.1" },
             };
             Process gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
             gone.WaitForExit();
             foreach (var refusal in cases) {
                 string folder = Install.Copy();
                 string result = Path.Combine(folder, "result.json");
+                // A program of the install folder runs through each update.
+                File.Copy("/bin/sleep", Path.Combine(folder, "running"));
+                Process.Start(Path.Combine(folder, "running"), "60");
                 string arguments = "--wait-pid " + gone.Id + " --package " + refusal.Package + " --target-dir " + folder
                     + " --result " + result + refusal.Arguments;
                 using (Started updater = new Started(Install.Built, "ElreVikUpdater.exe", arguments, folder)) {
@@ -85,10 +95,12 @@ namespace ElreVik.Tests {
                     Assert.Equal(1, updater.ExitCode);
                     if (refusal.Arguments == "") result = Path.Combine(folder, "ElreVik-update-result.json");
                     Assert.Contains("{\"success\":false,", ReadResult(result));
-                    Assert.EndsWith("\"detail\":\"" + refusal.Reason + "\"}", ReadResult(result));
+                    Assert.Matches("\"detail\":\"" + refusal.Reason + "\"}$", ReadResult(result));
                     Assert.False(File.Exists(Path.Combine(folder, "app", "release-note.txt")));
                     Assert.False(File.Exists(Path.Combine(folder, "outside.txt")));
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(Install.Built, "CynoNor Nest.exe")), File.ReadAllBytes(Path.Combine(folder, "CynoNor Nest.exe")));
+                    foreach (string file in Directory.GetFiles(Install.Built, "*", SearchOption.AllDirectories)) {
+                        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(folder + file.Substring(Install.Built.Length)));
+                    }
                     updater.Expect("navigate http://127.0.0.1:", 30);
                     Install.EndProcessesNaming(folder);
                 }

@@ -277,17 +277,17 @@ namespace ElreVik
                 BeginInvoke((Action)RevealApplication);
                 return;
             }
-            if (message.IndexOf("close-app", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (string.Equals(JsonValue(message, "type"), "close-app", StringComparison.OrdinalIgnoreCase))
             {
                 BeginInvoke((Action)delegate { Close(); });
                 return;
             }
-            if (message.IndexOf("install-update", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (string.Equals(JsonValue(message, "type"), "install-update", StringComparison.OrdinalIgnoreCase))
             {
                 InstallUpdate(message);
                 return;
             }
-            if (message.IndexOf("choose-preset-folder", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (string.Equals(JsonValue(message, "type"), "choose-preset-folder", StringComparison.OrdinalIgnoreCase))
             {
                 string target = JsonValue(message, "target");
                 if (!Regex.IsMatch(target, "^(printHotfolder|cutHotfolder|quoteHotfolder)$")) return;
@@ -301,7 +301,7 @@ namespace ElreVik
                 }
                 return;
             }
-            if (message.IndexOf("save-nest-job", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (string.Equals(JsonValue(message, "type"), "save-nest-job", StringComparison.OrdinalIgnoreCase))
             {
                 string safeJob = SafeJobName(JsonValue(message, "job_name"));
                 using (SaveFileDialog dialog = new SaveFileDialog())
@@ -324,7 +324,7 @@ namespace ElreVik
                 }
                 return;
             }
-            if (message.IndexOf("open-nest-job", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (string.Equals(JsonValue(message, "type"), "open-nest-job", StringComparison.OrdinalIgnoreCase))
             {
                 using (OpenFileDialog dialog = new OpenFileDialog())
                 {
@@ -338,7 +338,7 @@ namespace ElreVik
                 }
                 return;
             }
-            if (message.IndexOf("choose-export-files", StringComparison.OrdinalIgnoreCase) < 0) return;
+            if (!string.Equals(JsonValue(message, "type"), "choose-export-files", StringComparison.OrdinalIgnoreCase)) return;
 
             Match nameMatch = Regex.Match(message, "\\\"job_name\\\"\\s*:\\s*\\\"([^\\\"]*)\\\"");
             string downloadedName = nameMatch.Success ? nameMatch.Groups[1].Value : "Dot-Apart-Nest";

@@ -128,8 +128,10 @@ namespace ElreVikUpdater {
                     .TrimStart(Path.DirectorySeparatorChar);
                 string destination = Path.GetFullPath(Path.Combine(targetRoot, relative));
                 if (IsWithin(targetRoot, destination)) {
-                    Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                    File.Copy(backup, destination, true);
+                    try {
+                        Directory.CreateDirectory(Path.GetDirectoryName(destination));
+                        File.Copy(backup, destination, true);
+                    } catch { }
                 }
             }
         }
@@ -202,7 +204,7 @@ namespace ElreVikUpdater {
                     Thread.Sleep(250);
                 }
                 if (!File.Exists(confirmation)) {
-                    try { if (!updated.HasExited) updated.Kill(); } catch { }
+                    try { if (!updated.HasExited) { updated.Kill(); updated.WaitForExit(); } } catch { }
                     throw new InvalidOperationException("The updated application did not confirm a successful startup.");
                 }
 
