@@ -271,23 +271,24 @@ namespace ElreVik
                 return;
             }
             if (string.IsNullOrEmpty(message)) return;
-            if (string.Equals(JsonValue(message, "type"), "ui-ready", StringComparison.OrdinalIgnoreCase))
+            string type = JsonValue(message, "type");
+            if (string.Equals(type, "ui-ready", StringComparison.OrdinalIgnoreCase))
             {
                 uiReadyTimer.Stop();
                 BeginInvoke((Action)RevealApplication);
                 return;
             }
-            if (string.Equals(JsonValue(message, "type"), "close-app", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, "close-app", StringComparison.OrdinalIgnoreCase))
             {
                 BeginInvoke((Action)delegate { Close(); });
                 return;
             }
-            if (string.Equals(JsonValue(message, "type"), "install-update", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, "install-update", StringComparison.OrdinalIgnoreCase))
             {
                 InstallUpdate(message);
                 return;
             }
-            if (string.Equals(JsonValue(message, "type"), "choose-preset-folder", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, "choose-preset-folder", StringComparison.OrdinalIgnoreCase))
             {
                 string target = JsonValue(message, "target");
                 if (!Regex.IsMatch(target, "^(printHotfolder|cutHotfolder|quoteHotfolder)$")) return;
@@ -301,7 +302,7 @@ namespace ElreVik
                 }
                 return;
             }
-            if (string.Equals(JsonValue(message, "type"), "save-nest-job", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, "save-nest-job", StringComparison.OrdinalIgnoreCase))
             {
                 string safeJob = SafeJobName(JsonValue(message, "job_name"));
                 using (SaveFileDialog dialog = new SaveFileDialog())
@@ -324,7 +325,7 @@ namespace ElreVik
                 }
                 return;
             }
-            if (string.Equals(JsonValue(message, "type"), "open-nest-job", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, "open-nest-job", StringComparison.OrdinalIgnoreCase))
             {
                 using (OpenFileDialog dialog = new OpenFileDialog())
                 {
@@ -338,7 +339,7 @@ namespace ElreVik
                 }
                 return;
             }
-            if (!string.Equals(JsonValue(message, "type"), "choose-export-files", StringComparison.OrdinalIgnoreCase)) return;
+            if (!string.Equals(type, "choose-export-files", StringComparison.OrdinalIgnoreCase)) return;
 
             Match nameMatch = Regex.Match(message, "\\\"job_name\\\"\\s*:\\s*\\\"([^\\\"]*)\\\"");
             string downloadedName = nameMatch.Success ? nameMatch.Groups[1].Value : "Dot-Apart-Nest";
