@@ -147,10 +147,10 @@ namespace ElreVik
                 try
                 {
                     string text = File.ReadAllText(readyFile);
-                    Match m = Regex.Match(text, "\"url\"\\s*:\\s*\"([^\"]+)\"");
-                    if (!m.Success) throw new InvalidDataException("Missing local interface address.");
-                    Match pm = Regex.Match(text, "\"pid\"\\s*:\\s*(\\d+)");
-                    if (pm.Success) int.TryParse(pm.Groups[1].Value, out enginePid);
+                    Match urlMatch = Regex.Match(text, "\"url\"\\s*:\\s*\"([^\"]+)\"");
+                    if (!urlMatch.Success) throw new InvalidDataException("Missing local interface address.");
+                    Match pidMatch = Regex.Match(text, "\"pid\"\\s*:\\s*(\\d+)");
+                    if (pidMatch.Success) int.TryParse(pidMatch.Groups[1].Value, out enginePid);
                     await view.EnsureCoreWebView2Async(null);
                     view.CoreWebView2.Settings.AreDevToolsEnabled = false;
                     view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
@@ -191,7 +191,7 @@ namespace ElreVik
                             uiReadyTimer.Start();
                         }
                     };
-                    view.Source = new Uri(m.Groups[1].Value);
+                    view.Source = new Uri(urlMatch.Groups[1].Value);
                 }
                 catch (Exception ex)
                 {

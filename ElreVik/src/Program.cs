@@ -18,14 +18,14 @@ namespace ElreVik
             Application.SetCompatibleTextRenderingDefault(false);
 
             // CLI --update-confirm flag support
-            string startModel = "";
+            string startupConfirmation = "";
             // The bound stops one short so args[i + 1] always exists; a trailing flag with no
             // value is ignored, and if the flag repeats the last value wins.
             for (int i = 0; i < args.Length - 1; i++)
             {
                 if (args[i] == "--update-confirm")
                 {
-                    startModel = args[i + 1];
+                    startupConfirmation = args[i + 1];
                 }
             }
 
@@ -64,7 +64,7 @@ namespace ElreVik
                 using (var showExisting = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\DalteVioNest.ShowExisting.1"))
                 {
                     var splash = new SplashWindow();
-                    var mainWin = new MainWindow(startModel, splash, showExisting);
+                    var mainWin = new MainWindow(startupConfirmation, splash, showExisting);
                     splash.Show();
                     Application.Run(mainWin);
                 }

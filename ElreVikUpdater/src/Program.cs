@@ -209,12 +209,12 @@ namespace ElreVikUpdater {
                 }
 
                 string appRoot = Path.Combine(targetRoot, "app");
-                foreach (string launcher in new string[] {
+                foreach (string name in new string[] {
                     "contournest.py", "contournest_web.py", "job_package.py",
                     "licensing.py", "updates.py", "start_engine.cmd"
                 }) {
                     try {
-                        string path = Path.GetFullPath(Path.Combine(appRoot, launcher));
+                        string path = Path.GetFullPath(Path.Combine(appRoot, name));
                         if (IsWithin(targetRoot, path) && File.Exists(path)) File.Delete(path);
                     } catch { }
                 }
