@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ElreVik.Tests {
     public class StartTests {
-        // Jobs 1, 2, 4 and 11: the window chrome's Windows calls fail quietly on Mono on the way.
+        // The window chrome's Windows calls fail quietly on Mono on the way.
         [Fact]
         public void StartsTheEngineRevealsOnUiReadyAndClosesIt() {
             string folder = Install.Copy();

@@ -28,7 +28,7 @@ namespace ElreVik.Tests {
             return File.ReadAllText(path).TrimStart('\uFEFF');
         }
 
-        // Jobs 10 and 12: the page asks, the launcher hands over to a copy of the updater and closes.
+        // The page asks, the launcher hands over to a copy of the updater and closes.
         [Fact]
         public void InstallUpdateReplacesTheInstallAndConfirmsTheNewStart() {
             string folder = Install.Copy();
@@ -53,7 +53,7 @@ namespace ElreVik.Tests {
             }
         }
 
-        // Job 13: each refusal writes its reason, rolls back and starts the old launcher again.
+        // Each refusal writes its reason, rolls back and starts the old launcher again.
         [Fact]
         public void RefusalsRollBackAndRestartTheOldLauncher() {
             string packages = Install.NewFolder();
